@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Garsania.ZipClass.Tests
+{
+    // Each test calls the class as a caller does: call, wait for the After... event, then look at
+    // the disk. Paths are absolute, as Mono maps the code's "\" joins only within rooted paths.
+    public class ZipTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "zipclass-" + Guid.NewGuid().ToString("N"));
+
+        public ZipTests()
+        {
+            Directory.CreateDirectory(root);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private string Write(string relative, string text)
+        {
+            string file = Path.Combine(root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        private static void Wait(ManualResetEvent done)
+        {
+            Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)), "the After... event was not raised");
+        }
+
+        [Fact]
+        public void GetMaxSizeCountsFilesOfTheWholeTree()
+        {
+            Write("in/a.txt", "a");
+            Write("in/b.txt", "b");
+            Write("in/sub/c.txt", "c");
+            Write("in/sub/deep/d.txt", "d");
+            Directory.CreateDirectory(Path.Combine(root, "in/empty"));
+
+            Assert.Equal(4, new zip().GetMaxSize(Path.Combine(root, "in")));
+        }
+
+        [Fact]
+        public void OpenZipExtractsEntriesAndSkipsThoseOutsideTheFolder()
+        {
+            string source = Path.Combine(root, "in.zip");
+            string[] names = { "a.txt", "sub/b.txt", "sub/deep/c.txt", "empty/", "../x.txt", "..\\x.txt" };
+            using (ZipArchive archive = ZipFile.Open(source, ZipArchiveMode.Create))
+            {
+                foreach (string name in names)
+                {
+                    using (StreamWriter writer = new StreamWriter(archive.CreateEntry(name).Open()))
+                    {
+                        writer.Write(name.EndsWith("/") ? "" : "data of " + name);
+                    }
+                }
+            }
+            using (ZipArchive archive = ZipFile.OpenRead(source))
+            {
+                Assert.Equal(names, archive.Entries.Select(e => e.FullName).ToArray());
+            }
+
+            string output = Path.Combine(root, "out");
+            Directory.CreateDirectory(output);
+            zip z = new zip();
+            int before = 0, opening = 0, after = 0;
+            ManualResetEvent done = new ManualResetEvent(false);
+            z.BeforOpen += delegate { before++; };
+            z.OnOpeningZip += delegate { opening++; };
+            z.AfterOpen += delegate { after++; done.Set(); };
+
+            z.OpenZip(source, output);
+            Wait(done);
+
+            Assert.Equal(1, before);
+            Assert.Equal(4, opening);
+            Assert.Equal(1, after);
+            foreach (string name in new[] { "a.txt", "sub/b.txt", "sub/deep/c.txt" })
+            {
+                Assert.Equal("data of " + name, File.ReadAllText(Path.Combine(output, name)));
+            }
+            Assert.True(Directory.Exists(Path.Combine(output, "empty")));
+            Assert.Equal(new[] { source, output }, Directory.GetFileSystemEntries(root).OrderBy(p => p).ToArray());
+        }
+
+        [Fact]
+        public void BlankArgumentsThrowAndStartNothing()
+        {
+            string dest = Path.Combine(root, "out.zip");
+            zip z = new zip();
+            int before = 0;
+            z.BeforCreate += delegate { before++; };
+            z.BeforOpen += delegate { before++; };
+
+            Exception create = Assert.Throws<Exception>(() => z.CreateZip("  ", dest));
+            Exception open = Assert.Throws<Exception>(() => z.OpenZip(Write("in.zip", ""), ""));
+
+            Assert.Equal("Must Enter Path and dest File Name", create.Message);
+            Assert.Equal("Must Enter Zip File Name and Output path ", open.Message);
+            Assert.Equal(0, before);
+            Thread.Sleep(500);
+            Assert.Equal(new[] { Path.Combine(root, "in.zip") }, Directory.GetFileSystemEntries(root));
+        }
+    }
+}
