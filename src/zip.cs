@@ -181,8 +181,6 @@ namespace Garsania.ZipClass
                 zpstream.SetLevel(6);
                 CreateZip(zpstream,Cpath, "");
                 
-                this.OnAfterCreate(new EventArgs());
-
             }
             catch (Exception ex)
             {
@@ -200,6 +198,9 @@ namespace Garsania.ZipClass
                     zpstream.Close();
                 }
             }
+            // Raised only after the archive is finished and closed, and only when zipping did not
+            // throw, so a handler can open the archive at once.
+            this.OnAfterCreate(new EventArgs());
         }
         private void OnOnOpeningZip(EventArgs e)
         {

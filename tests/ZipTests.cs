@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
+using SharpZip = ICSharpCode.SharpZipLib.Zip;
 
 namespace Garsania.ZipClass.Tests
 {
@@ -35,6 +36,48 @@ namespace Garsania.ZipClass.Tests
         private static void Wait(ManualResetEvent done)
         {
             Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)), "the After... event was not raised");
+        }
+
+        [Fact]
+        public void CreateZipWritesTheTreeAndClosesTheArchiveBeforeAfterCreate()
+        {
+            string folder = Path.Combine(root, "in");
+            string[] names = { "a.txt", "sub/b.txt", "sub/c.txt", "sub/deep/d.txt" };
+            foreach (string name in names)
+            {
+                Write("in/" + name, "data of " + name);
+            }
+            string dest = Write("out.zip", "an older archive");
+            zip z = new zip();
+            int before = 0, creating = 0;
+            string listed = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            z.BeforCreate += delegate { before++; };
+            z.OnCreatZip += delegate { creating++; };
+            z.AfterCreate += delegate
+            {
+                // Read at once: the archive must be finished and closed when AfterCreate is raised.
+                try
+                {
+                    using (SharpZip.ZipFile archive = new SharpZip.ZipFile(dest))
+                    {
+                        listed = string.Join(",", archive.Cast<SharpZip.ZipEntry>().OrderBy(e => e.Name, StringComparer.Ordinal)
+                            .Select(e => e.Name + "=" + new StreamReader(archive.GetInputStream(e)).ReadToEnd()));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    listed = ex.ToString();
+                }
+                done.Set();
+            };
+
+            z.CreateZip(folder, dest);
+            Assert.Equal(1, before);
+            Wait(done);
+
+            Assert.Equal(z.GetMaxSize(folder), creating);
+            Assert.Equal(string.Join(",", names.Select(n => n + "=data of " + n)), listed);
         }
 
         [Fact]
