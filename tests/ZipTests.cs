@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Xunit;
 using SharpZip = ICSharpCode.SharpZipLib.Zip;
