@@ -126,7 +126,7 @@ namespace Garsania.ZipClass.Tests
             Assert.Equal(1, before);
             Assert.Equal(4, opening);
             Assert.Equal(1, after);
-            foreach (string name in new[] { "a.txt", "sub/b.txt", "sub/deep/c.txt" })
+            foreach (string name in names.Take(3))
             {
                 Assert.Equal("data of " + name, File.ReadAllText(Path.Combine(output, name)));
             }
