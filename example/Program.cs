@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using Garsania.ZipClass;
@@ -22,6 +23,7 @@ namespace Example
             int max = 0;
             int count = 0;
             int entries = 0;
+            Exception error = null;
 
             z.BeforCreate += delegate
             {
@@ -33,9 +35,11 @@ namespace Example
                 count++;
                 Console.WriteLine(count + "/" + max);
             };
-            z.AfterCreate += delegate
+            // The After... events carry AsyncCompletedEventArgs, whose Error is what the job threw.
+            z.AfterCreate += delegate (object sender, EventArgs e)
             {
-                Console.WriteLine("Created " + args[1]);
+                error = ((AsyncCompletedEventArgs)e).Error;
+                Console.WriteLine(error == null ? "Created " + args[1] : error.Message);
                 created.Set();
             };
             // BeforOpen runs once OpenZip has accepted its arguments, before the worker starts.
@@ -48,9 +52,10 @@ namespace Example
                 entries++;
                 Console.WriteLine("Extracted entry " + entries);
             };
-            z.AfterOpen += delegate
+            z.AfterOpen += delegate (object sender, EventArgs e)
             {
-                Console.WriteLine("Opened into " + args[2]);
+                error = ((AsyncCompletedEventArgs)e).Error;
+                Console.WriteLine(error == null ? "Opened into " + args[2] : error.Message);
                 opened.Set();
             };
 
@@ -58,8 +63,12 @@ namespace Example
             {
                 z.CreateZip(args[0], args[1]);
                 created.WaitOne();
+                if (error != null)
+                    return 1;
                 z.OpenZip(args[1], args[2]);
                 opened.WaitOne();
+                if (error != null)
+                    return 1;
             }
             catch (Exception ex)
             {

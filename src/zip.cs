@@ -3,6 +3,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Checksum;
+using System.ComponentModel;
 
 namespace Garsania.ZipClass
 {
@@ -172,6 +173,7 @@ namespace Garsania.ZipClass
         {
 
             ZipOutputStream zpstream = null;
+            Exception error = null;
             
             
             try
@@ -184,23 +186,37 @@ namespace Garsania.ZipClass
             }
             catch (Exception ex)
             {
-                // An exception here escapes on the worker thread, not on the thread that called
-                // CreateZip(path, dest).
-                throw (ex);
+                // Kept for AfterCreate: thrown on the worker thread, it would end the process and
+                // the caller of CreateZip(path, dest) would never learn of it.
+                error = ex;
             }
             finally
             {
                 if (zpstream != null)
                 {
                     // Finish writes the archive's central directory. It runs in finally, so a
-                    // partial archive is still closed after a failure.
-                    zpstream.Finish();
-                    zpstream.Close();
+                    // partial archive is still closed after a failure. What these throw, such as a
+                    // full disk, is kept for AfterCreate too.
+                    try
+                    {
+                        try
+                        {
+                            zpstream.Finish();
+                        }
+                        finally
+                        {
+                            zpstream.Close();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        error = error ?? ex;
+                    }
                 }
             }
-            // Raised only after the archive is finished and closed, and only when zipping did not
-            // throw, so a handler can open the archive at once.
-            this.OnAfterCreate(new EventArgs());
+            // Raised after the archive is finished and closed, so a handler can open it at once.
+            // Its args are AsyncCompletedEventArgs: Error holds what zipping threw, or null.
+            this.OnAfterCreate(new AsyncCompletedEventArgs(error, false, null));
         }
         private void OnOnOpeningZip(EventArgs e)
         {
@@ -241,9 +257,11 @@ namespace Garsania.ZipClass
 
         private void OpenZip() 
         {
-            ZipInputStream inputStream = new ZipInputStream(System.IO.File.OpenRead(Osource));
+            ZipInputStream inputStream = null;
+            Exception error = null;
             try
             {
+                inputStream = new ZipInputStream(System.IO.File.OpenRead(Osource));
                 // Resolved once and given a trailing separator so every entry path is compared
                 // against the same absolute prefix.
                 string baseDir = Path.GetFullPath(Opath);
@@ -286,15 +304,21 @@ namespace Garsania.ZipClass
                         int size = 2048;
                         byte[] data = new byte[2048];
                         // Copies in 2048-byte chunks until Read returns 0, which marks the end of
-                        // the current entry's data rather than the end of the archive.
-                        do
+                        // the current entry's data rather than the end of the archive. The file is
+                        // closed even when reading a corrupt entry throws.
+                        try
                         {
-                            size = inputStream.Read(data, 0, data.Length);
-                            if (size > 0)
-                                streamWriter.Write(data, 0, size);
-                        } while (size > 0);
-
-                        streamWriter.Close();
+                            do
+                            {
+                                size = inputStream.Read(data, 0, data.Length);
+                                if (size > 0)
+                                    streamWriter.Write(data, 0, size);
+                            } while (size > 0);
+                        }
+                        finally
+                        {
+                            streamWriter.Close();
+                        }
                         this.OnOnOpeningZip(new EventArgs());
                         Thread.Sleep(100);
 
@@ -302,15 +326,20 @@ namespace Garsania.ZipClass
                     }
 
                 }
-                this.OnAfterOpen(new EventArgs());
             }
             catch (Exception ex)
             {
-                throw ex;
+                // Kept for AfterOpen: thrown on the worker thread, it would end the process and
+                // the caller of OpenZip(source, path) would never learn of it.
+                error = ex;
             }
             finally {
-                inputStream.Close();
+                if (inputStream != null)
+                    inputStream.Close();
             }
+            // Raised once the archive is closed. Its args are AsyncCompletedEventArgs: Error holds
+            // what unzipping threw, or null.
+            this.OnAfterOpen(new AsyncCompletedEventArgs(error, false, null));
         }
     }
 }

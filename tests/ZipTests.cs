@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -50,11 +51,13 @@ namespace Garsania.ZipClass.Tests
             zip z = new zip();
             int before = 0, creating = 0;
             string listed = null;
+            Exception error = new Exception("not raised");
             ManualResetEvent done = new ManualResetEvent(false);
             z.BeforCreate += delegate { before++; };
             z.OnCreatZip += delegate { creating++; };
-            z.AfterCreate += delegate
+            z.AfterCreate += delegate (object sender, EventArgs args)
             {
+                error = ((AsyncCompletedEventArgs)args).Error;
                 // Read at once: the archive must be finished and closed when AfterCreate is raised.
                 try
                 {
@@ -75,8 +78,15 @@ namespace Garsania.ZipClass.Tests
             Assert.Equal(1, before);
             Wait(done);
 
+            Assert.Null(error);
             Assert.Equal(z.GetMaxSize(folder), creating);
             Assert.Equal(string.Join(",", names.Select(n => n + "=data of " + n)), listed);
+
+            // A destination in a missing folder: the error reaches AfterCreate and the process lives on.
+            done.Reset();
+            z.CreateZip(folder, Path.Combine(root, "missing", "out.zip"));
+            Wait(done);
+            Assert.IsType<DirectoryNotFoundException>(error);
         }
 
         [Fact]
@@ -115,14 +125,21 @@ namespace Garsania.ZipClass.Tests
             Directory.CreateDirectory(output);
             zip z = new zip();
             int before = 0, opening = 0, after = 0;
+            Exception error = new Exception("not raised");
             ManualResetEvent done = new ManualResetEvent(false);
             z.BeforOpen += delegate { before++; };
             z.OnOpeningZip += delegate { opening++; };
-            z.AfterOpen += delegate { after++; done.Set(); };
+            z.AfterOpen += delegate (object sender, EventArgs args)
+            {
+                error = ((AsyncCompletedEventArgs)args).Error;
+                after++;
+                done.Set();
+            };
 
             z.OpenZip(source, output);
             Wait(done);
 
+            Assert.Null(error);
             Assert.Equal(1, before);
             Assert.Equal(4, opening);
             Assert.Equal(1, after);
@@ -132,6 +149,12 @@ namespace Garsania.ZipClass.Tests
             }
             Assert.True(Directory.Exists(Path.Combine(output, "empty")));
             Assert.Equal(new[] { source, output }, Directory.GetFileSystemEntries(root).OrderBy(p => p).ToArray());
+
+            // A corrupt archive: the error reaches AfterOpen and the process lives on.
+            done.Reset();
+            z.OpenZip(Write("corrupt.zip", "not an archive"), output);
+            Wait(done);
+            Assert.IsType<SharpZip.ZipException>(error);
         }
 
         [Fact]
